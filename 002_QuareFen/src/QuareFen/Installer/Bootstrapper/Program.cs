@@ -57,7 +57,7 @@ namespace QuareFen.Installer.Bootstrapper
                             // file open.
                             var logBytes = ReadFileBytesWithRetries(logFilePath);
                             var contentStream = new StreamAttachmentContent(new MemoryStream(logBytes));
-                            var attachment = new Attachment(AttachmentType.Default, contentStream, "log.txt", "text/plain");
+                            var attachment = new SentryAttachment(AttachmentType.Default, contentStream, "log.txt", "text/plain");
 
                             SentrySdk.CaptureException(ex, scope =>
                             {
