@@ -48,7 +48,7 @@ namespace QuareFen.SelfExtractingArchive
                     // path of this executable; the quotes matter because arguments are joined into
                     // one space-separated command line.
                     argsList.Add("--sfx-executable");
-                    argsList.Add("\"" + Process.GetCurrentProcess().MainModule.FileName + "\"");
+                    argsList.Add("\"" + assembly.Location + "\"");
 
                     new SelfExtractingArchive().Run(argsList.ToArray());
 
