@@ -6,8 +6,10 @@ using System.Reflection;
 using System.Threading;
 using InstallerCommon.Ui.Analytics;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using Quarefen.GA4Analytics;
 using Xeam.VisualInstaller;
 using Xeam.VisualInstaller.Status;
+using Xeam.VisualInstaller.Utilities;
 using Xunit;
 
 namespace QuareFen.Tests
@@ -163,6 +165,18 @@ namespace QuareFen.Tests
 
             Assert.Equal(new Enum[] { SystemEvents.installer_started, SystemEvents.install_success }, pendingEvents.Select(e => e.Name));
             Assert.Same(parameters, pendingEvents.Peek().Parameters);
+        }
+
+        [Fact]
+        public void RequestsCarryTheAbTestGroupAsTheAbGroupUserProperty()
+        {
+            var ga4Params = new GA4Params { Referrer = "web", ClientId = "client", AbTestGroup = "B", GA4Config = new GA4Config() };
+            // Init takes the GA4 parameters, then stops at WPF's SystemParameters, which Mono lacks.
+            Assert.ThrowsAny<Exception>(() => MSGA4Analytics.Init(ga4Params, "app", new Logger(), "1.0"));
+
+            var request = (EventRequest)typeof(MSGA4Analytics).GetMethod("CreateRequest", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { SystemEvents.install_success, null });
+            var abGroup = (Dictionary<string, object>)((Dictionary<string, object>)request.ToPayload()["user_properties"])["ab_group"];
+            Assert.Equal("B", abGroup["value"]);
         }
     }
 }

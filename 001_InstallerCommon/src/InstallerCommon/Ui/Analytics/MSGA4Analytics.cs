@@ -267,7 +267,7 @@ namespace InstallerCommon.Ui.Analytics
             Dictionary<Enum, object> parameters = null)
         {
             return new EventRequest(measurementId, apiSecret, null, clientId, CreateEvent(name, parameters))
-                .AddProperty(Constants.UserProp.AbGroup, referrer)
+                .AddProperty(Constants.UserProp.AbGroup, abTestGroup)
                 .AddProperty(Constants.UserProp.ScreenResolution, screenResolution)
                 .AddProperty(Constants.UserProp.OperatingSystem, os)
                 .AddProperty(Constants.UserProp.OsVersion, osVersion)
