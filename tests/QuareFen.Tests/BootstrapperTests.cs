@@ -54,10 +54,10 @@ namespace QuareFen.Tests
         [Fact]
         public void MsiJobRunsTheBundledSetupWithTheInstallerIdFromTheFileName()
         {
-            RunBootstrapper("--sfx-executable", Sfx("Setup_x64_IID_AB12 (1).exe"), "/quiet");
+            RunBootstrapper("--sfx-executable", Sfx("Setup_x64_IID_AB12 (1).exe"), "/quiet", "/log", "My Logs/setup.log");
 
             var bundledSetup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuareFen_Setup.exe");
-            Assert.Contains(log, l => l.EndsWith($"Starting installation process for '{bundledSetup}' with arguments: /quiet /iid AB12"));
+            Assert.Contains(log, l => l.EndsWith($"Starting installation process for '{bundledSetup}' with arguments: /quiet /log \"My Logs/setup.log\" /iid AB12"));
             Assert.Contains(log, l => l.EndsWith("has completed. Exit code: 0"));
         }
 

@@ -2,7 +2,9 @@ extern alias sfx;
 
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Win32;
@@ -18,7 +20,7 @@ namespace QuareFen.Tests
         [Fact]
         public void RunExtractsAndRunsTheBootstrapperThenCleansUp()
         {
-            var sfxDir = Path.Combine(Path.GetTempPath(), "QuareFen.Tests-" + Guid.NewGuid());
+            var sfxDir = Path.Combine(Path.GetTempPath(), "QuareFen Tests-" + Guid.NewGuid());
             var sfxPath = Path.Combine(sfxDir, "Setup_x64_IID_CD34.exe");
             Directory.CreateDirectory(sfxDir);
             File.WriteAllText(sfxPath, "MZ");
@@ -31,7 +33,7 @@ namespace QuareFen.Tests
             try
             {
                 // The arguments as Main passes them on.
-                new sfx::QuareFen.SelfExtractingArchive.SelfExtractingArchive().Run(new[] { "/quiet", "--sfx-executable", "\"" + sfxPath + "\"" });
+                new sfx::QuareFen.SelfExtractingArchive.SelfExtractingArchive().Run(new[] { "/quiet", "--sfx-executable", sfxPath });
             }
             finally
             {
@@ -55,20 +57,34 @@ namespace QuareFen.Tests
             var check = typeof(sfx::QuareFen.SelfExtractingArchive.Program).GetMethod("CheckIfRequiredDotNetFrameworkVersionIsInstalled", BindingFlags.NonPublic | BindingFlags.Static);
             bool Check() => (bool)check.Invoke(null, null);
 
+            WithRelease(393295, () => Assert.True(Check()));
+            WithRelease(393294, () => Assert.False(Check()));
+            WithRelease(null, () => Assert.False(Check()));
+            // A value of another type throws while reading, and the check passes.
+            WithRelease("528040", () => Assert.True(Check()));
+        }
+
+        /// <summary>
+        /// Runs the action with the release key set (null removes it), then puts the machine's own
+        /// value back.
+        /// </summary>
+        private static void WithRelease(object release, Action action)
+        {
             using (var key = Registry.LocalMachine.CreateSubKey(NdpKey))
             {
                 var previous = key.GetValue("Release");
                 try
                 {
-                    key.SetValue("Release", 393295);
-                    Assert.True(Check());
-                    key.SetValue("Release", 393294);
-                    Assert.False(Check());
-                    key.DeleteValue("Release");
-                    Assert.False(Check());
-                    // A value of another type throws while reading, and the check passes.
-                    key.SetValue("Release", "528040");
-                    Assert.True(Check());
+                    if (release != null)
+                    {
+                        key.SetValue("Release", release);
+                    }
+                    else
+                    {
+                        key.DeleteValue("Release", false);
+                    }
+
+                    action();
                 }
                 finally
                 {
@@ -81,6 +97,65 @@ namespace QuareFen.Tests
                         key.DeleteValue("Release", false);
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void WithoutATempFolderTheCurrentFolderIsKept()
+        {
+            var workDir = Path.Combine(Path.GetTempPath(), "QuareFen.Tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(workDir);
+            File.WriteAllText(Path.Combine(workDir, "keep.txt"), "the user's own file");
+            File.WriteAllText(workDir + ".file", "");
+            var sfx = new ProcessStartInfo("mono", "\"" + typeof(sfx::QuareFen.SelfExtractingArchive.Program).Assembly.Location + "\" /quiet") { UseShellExecute = false, WorkingDirectory = workDir };
+            // No folder can be made under a file, so the archive extracts into its working folder.
+            sfx.EnvironmentVariables["TMPDIR"] = workDir + ".file";
+
+            try
+            {
+                WithRelease(528040, () =>
+                {
+                    using (var process = Process.Start(sfx))
+                    {
+                        process.WaitForExit();
+                        Assert.Equal(0, process.ExitCode);
+                    }
+                });
+
+                Assert.Equal(new[] { Path.Combine(workDir, "keep.txt") }, Directory.GetFileSystemEntries(workDir));
+            }
+            finally
+            {
+                File.Delete(workDir + ".file");
+                Directory.Delete(workDir, true);
+            }
+        }
+
+        [Fact]
+        public void ExtractionMakesTheArchivesFolders()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "QuareFen.Tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            var zipPath = Path.Combine(dir, "a.zip");
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            {
+                zip.CreateEntry("de/");
+                using (var writer = new StreamWriter(zip.CreateEntry("de/Setup.resources.dll").Open()))
+                {
+                    writer.Write("de");
+                }
+            }
+
+            try
+            {
+                var extract = typeof(sfx::QuareFen.SelfExtractingArchive.SelfExtractingArchive).GetMethod("ExtractFiles", BindingFlags.NonPublic | BindingFlags.Instance);
+                extract.Invoke(new sfx::QuareFen.SelfExtractingArchive.SelfExtractingArchive(), new object[] { zipPath, dir });
+
+                Assert.Equal("de", File.ReadAllText(Path.Combine(dir, "de", "Setup.resources.dll")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
     }

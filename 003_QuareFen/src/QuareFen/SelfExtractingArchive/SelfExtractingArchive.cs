@@ -44,11 +44,11 @@ namespace QuareFen.SelfExtractingArchive
                     Assembly assembly = Assembly.GetExecutingAssembly();
 
                     List<string> argsList = new List<String>(args);
-                    // The bootstrapper gets the original arguments plus this flag and the quoted
-                    // path of this executable; the quotes matter because arguments are joined into
-                    // one space-separated command line.
+                    // The bootstrapper gets the original arguments plus this flag and the path of
+                    // this executable; RunInstallerBootstrapper quotes each argument that needs it
+                    // when it joins them into one command line.
                     argsList.Add("--sfx-executable");
-                    argsList.Add("\"" + assembly.Location + "\"");
+                    argsList.Add(assembly.Location);
 
                     new SelfExtractingArchive().Run(argsList.ToArray());
 
@@ -175,8 +175,15 @@ namespace QuareFen.SelfExtractingArchive
                 Log.WriteRelease(nameof(SelfExtractingArchive), "Extracted File: '{0}'.", file);
             }
 
-            RunInstallerBootstrapper(bootStrapper, args);
-            DeleteTempFilesAndTempDir(extractPath, zipExtractPath, extractedFiles);
+            try
+            {
+                RunInstallerBootstrapper(bootStrapper, args);
+            }
+            finally
+            {
+                // Cleanup runs also when the bootstrapper cannot be started.
+                DeleteTempFilesAndTempDir(extractPath, zipExtractPath, extractedFiles);
+            }
         }
 
         private string CreateExtractDirectory()
@@ -244,8 +251,9 @@ namespace QuareFen.SelfExtractingArchive
                 }
 
                 // The directory is removed recursively, and only once every listed file is gone; a
-                // failure here is logged but does not trigger a retry.
-                if (!remainingFilesToCleanUp.Any())
+                // failure here is logged but does not trigger a retry. The current directory, the
+                // fallback extract target, holds other files and is kept.
+                if (!remainingFilesToCleanUp.Any() && extractPath != Directory.GetCurrentDirectory())
                 {
                     try
                     {
@@ -306,8 +314,13 @@ namespace QuareFen.SelfExtractingArchive
         private string Extract(ZipArchiveEntry entry, string destDir)
         {
             string outputFile = Path.Combine(destDir, entry.FullName);
-            // Overwrites existing files. The returned paths are what cleanup later deletes.
-            entry.ExtractToFile(outputFile, true);
+            // The entry's folders are created first; an entry that is a folder has no file.
+            Directory.CreateDirectory(Path.GetDirectoryName(outputFile));
+            if (entry.Name.Length > 0)
+            {
+                // Overwrites existing files. The returned paths are what cleanup later deletes.
+                entry.ExtractToFile(outputFile, true);
+            }
             return outputFile;
         }
 
@@ -318,10 +331,10 @@ namespace QuareFen.SelfExtractingArchive
                 Log.WriteError(nameof(SelfExtractingArchive), $"Bootstrapper file '{bootStrapper}' not found.");
             }
 
-            var argsString = string.Join(" ", args);
+            var argsString = args.ToCommandLine();
             Log.WriteRelease(nameof(SelfExtractingArchive), $"Process start: '{bootStrapper} {argsString}'");
 
-            using (Process pi = Process.Start(bootStrapper, string.Join(" ", args)))
+            using (Process pi = Process.Start(bootStrapper, argsString))
             {
                 // Blocks until the bootstrapper exits; only then can cleanup run.
                 pi.WaitForExit();

@@ -256,7 +256,7 @@ namespace QuareFen.Installer.Bootstrapper
 			{
 				FileName = setupExecutablePath,
 				UseShellExecute = true,
-				Arguments = string.Join(" ", args)
+				Arguments = args.ToCommandLine()
 			};
 
 			StartInstallerProcess(startInfo);
