@@ -335,6 +335,8 @@ namespace QuareFen.Installer.Bootstrapper
 				string errorMessage = $"This can prevent successfull installation!!!!! Failed to copy the app installer file from '{appInstallerFilePath}' to '{tempAppInstallerFilePath}'. Exception details: {exception.Message}";
 				Log.WriteError(nameof(InstallerBootstrapper), errorMessage);
 				SentrySdk.CaptureException(exception);
+				// Without a copy, the bundled file is edited and launched in place.
+				tempAppInstallerFilePath = appInstallerFilePath;
 			}
 
 			// If a local package sits beside the SFX executable, both the AppInstaller and
@@ -446,6 +448,7 @@ namespace QuareFen.Installer.Bootstrapper
 					// Wait for the process to exit
 					process.WaitForExit();
 					Log.WriteRelease(nameof(InstallerBootstrapper), $"Installation process for '{startInfo.FileName}' has completed. Exit code: {process.ExitCode}");
+					process.Dispose();
 				}
 		}
 

@@ -133,15 +133,14 @@ namespace QuareFen.Installer.Bootstrapper
                                 string version = subKey.GetValue("DisplayVersion") as string;
                                 string installDate = subKey.GetValue("InstallDate") as string;
 
-                                // A null DisplayName throws inside
-                                // GetInstalledProductTypeFromText, which drops every product
-                                // already found in this view.
+                                // A missing DisplayName is matched as empty text and gives
+                                // None.
                                 installedProducts.Add(new InstalledProduct
                                 {
                                     Name = name,
                                     Version = version,
                                     InstallDate = installDate,
-                                    InstalledProductType = GetInstalledProductTypeFromText(name),
+                                    InstalledProductType = GetInstalledProductTypeFromText(name ?? string.Empty),
                                     RegistryView = registryView
                                 });
                             }
