@@ -84,6 +84,8 @@ namespace QuareFen.Tests
                         key.DeleteValue("Release", false);
                     }
 
+                    // Mono writes the registry to disk on flush; a process started by the action reads it there.
+                    key.Flush();
                     action();
                 }
                 finally
