@@ -48,19 +48,19 @@ namespace QuareFen.Installer.Bootstrapper
 
 		private string ReadValue<T>() where T : ValueAttribute
 		{
-			var executingAssemblyDescriptionAttribute = executingAssembly.GetCustomAttribute<T>();
+			var attribute = executingAssembly.GetCustomAttribute<T>();
 
-			if (executingAssemblyDescriptionAttribute == null)
+			if (attribute == null)
 			{
 				throw new InvalidOperationException($"Required attribute {typeof(T).Name} not found");
 			}
 
-			if (string.IsNullOrWhiteSpace(executingAssemblyDescriptionAttribute.Value))
+			if (string.IsNullOrWhiteSpace(attribute.Value))
 			{
 				throw new InvalidOperationException($"Required attribute {typeof(T).Name} FileName is not set.");
 			}
 
-			return executingAssemblyDescriptionAttribute.Value;
+			return attribute.Value;
 		}
 
 		/// <summary>
@@ -94,7 +94,7 @@ namespace QuareFen.Installer.Bootstrapper
 
 			try
 			{
-				installerType = (ChooseInstallerType(configuration));
+				installerType = ChooseInstallerType(configuration);
 			}
 			catch (Exception e)
 			{
@@ -224,7 +224,7 @@ namespace QuareFen.Installer.Bootstrapper
 
 			// The local copy beside the SFX executable is used only when both it and the MSI are
 			// there. Otherwise the bundled executable runs.
-			if (setupExecutablePathSfxDirectoryExists & msiInstallerPathExists)
+			if (setupExecutablePathSfxDirectoryExists && msiInstallerPathExists)
 			{
 				setupExecutablePath = setupExecutablePathSfxDirectory;
 			}
@@ -268,7 +268,6 @@ namespace QuareFen.Installer.Bootstrapper
 		/// </summary>
 		private void StartMSIXInstallation(Configuration configuration, string executingAssemblyDirectory, string sfxExecutableDirectory)
 		{
-			var executingAssembly = Assembly.GetExecutingAssembly();
 			var appInstallerFilePath = Path.Combine(executingAssemblyDirectory, appInstallerFileName);
 			var installerParametersService = new InstallerParametersService(packageIdentityName);
 
@@ -301,13 +300,13 @@ namespace QuareFen.Installer.Bootstrapper
 			var appxPackageFilePath = Path.Combine(sfxExecutableDirectory, appxPackageFileName);
 			var appxPackageFilePathExists = File.Exists(appxPackageFilePath);
 
-			string installerBoostrapperTempDir;
+			string installerBootstrapperTempDir;
 			try
 			{
 				// Every earlier prefixed directory is removed first, so only this run's directory
 				// remains.
 				CleanOldInstallerBootstrapperTempDirectories();
-				installerBoostrapperTempDir = CreateInstallerBootstrapperTempDirectory();
+				installerBootstrapperTempDir = CreateInstallerBootstrapperTempDirectory();
 			}
 			catch (Exception exception)
 			{
@@ -317,7 +316,7 @@ namespace QuareFen.Installer.Bootstrapper
 
 				// In this fallback, the copy below targets the bundled file's own path. File.Copy
 				// without overwrite then throws, and the bundled file is used in place.
-				installerBoostrapperTempDir = Path.GetDirectoryName(appInstallerFilePath);
+				installerBootstrapperTempDir = Path.GetDirectoryName(appInstallerFilePath);
 			}
 
 			var tempAppInstallerFilePath = appInstallerFileName;
@@ -325,7 +324,7 @@ namespace QuareFen.Installer.Bootstrapper
 			// succeeds.
 			try
 			{
-				tempAppInstallerFilePath = Path.Combine(installerBoostrapperTempDir, Path.GetFileName(appInstallerFileName));
+				tempAppInstallerFilePath = Path.Combine(installerBootstrapperTempDir, Path.GetFileName(appInstallerFileName));
 				Log.WriteRelease(nameof(InstallerBootstrapper), $"Copy appinstaller file {appInstallerFilePath} to Temp dir: '{tempAppInstallerFilePath}'.");
 				File.Copy(appInstallerFilePath, tempAppInstallerFilePath);
 				appInstallerFilePath = tempAppInstallerFilePath;
@@ -439,7 +438,7 @@ namespace QuareFen.Installer.Bootstrapper
 			}
 
 			// Wait for 1 second
-			System.Threading.Thread.Sleep(1000);
+			Thread.Sleep(1000);
 			Log.WriteRelease(nameof(InstallerBootstrapper), "Waiting for 1 second after initiating the installer process.");
 			
 				// Blocks with no timeout until the started process exits.
@@ -535,8 +534,8 @@ namespace QuareFen.Installer.Bootstrapper
 
 		private InstallerType ChooseInstallerType(Configuration configuration)
 		{
-			var applicationService = new ProductService();
-			var products = applicationService.FindInstalledProducts();
+			var productService = new ProductService();
+			var products = productService.FindInstalledProducts();
 
 			if (!products.Any())
 			{
@@ -555,7 +554,7 @@ namespace QuareFen.Installer.Bootstrapper
 
 				Log.WriteRelease(nameof(InstallerBootstrapper), "Installer type was NOT forced by the configuration. Will be determined by the code logic");
 
-				if (applicationService.IsProductInstalled(setupExecutableFileName))
+				if (productService.IsProductInstalled(setupExecutableFileName))
 				{
 					Log.WriteRelease(nameof(InstallerBootstrapper), $"Found existing MSI installation. Selecting MSI installer for the upgrade process due to previous installation method");
 					chosenInstallerType = InstallerType.MSI;
