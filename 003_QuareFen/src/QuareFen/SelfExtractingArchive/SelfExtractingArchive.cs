@@ -91,7 +91,7 @@ namespace QuareFen.SelfExtractingArchive
                 {
                     if (ndpKey != null && ndpKey.GetValue("Release") != null)
                     {
-                        releaseKey = ((int)ndpKey.GetValue("Release"));
+                        releaseKey = (int)ndpKey.GetValue("Release");
                     }
 
                     // A missing key, a missing Release value or a release below 393295 fails the
@@ -334,10 +334,10 @@ namespace QuareFen.SelfExtractingArchive
             var argsString = args.ToCommandLine();
             Log.WriteRelease(nameof(SelfExtractingArchive), $"Process start: '{bootStrapper} {argsString}'");
 
-            using (Process pi = Process.Start(bootStrapper, argsString))
+            using (Process process = Process.Start(bootStrapper, argsString))
             {
                 // Blocks until the bootstrapper exits; only then can cleanup run.
-                pi.WaitForExit();
+                process.WaitForExit();
             }
         }
     }

@@ -61,7 +61,7 @@ namespace QuareFen.Installer.Bootstrapper
 
                     foreach (var param in parameters)
                     {
-                        Log.WriteRelease(nameof(StoreParametersToInstallerParametersXmlFile), ("Parameter: " + param.Key + "=" + param.Value) + ".");
+                        Log.WriteRelease(nameof(StoreParametersToInstallerParametersXmlFile), "Parameter: " + param.Key + "=" + param.Value + ".");
 
                         XElement parameterElement = root.Elements("Parameter").FirstOrDefault(p => p.Attribute("name").Value == param.Key);
 
@@ -135,9 +135,9 @@ namespace QuareFen.Installer.Bootstrapper
                 string fileName = Path.GetFileNameWithoutExtension(sfxExecutablePath);
                 var parser = new InstallerNameParser();
 
-                var executablePayloadParameters = parser.Parse(fileName);
+                var fileNameParameters = parser.Parse(fileName);
 
-                if (executablePayloadParameters.TryGetValue(InstallerIdParameter, out installerId))
+                if (fileNameParameters.TryGetValue(InstallerIdParameter, out installerId))
                 {
                     Log.WriteRelease(nameof(InstallerParametersService), $"'InstallerId' parameter found in executable filename: {installerId}.");
                     return true;

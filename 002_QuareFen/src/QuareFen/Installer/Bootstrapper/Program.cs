@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
-using QuareFen.Installer.Bootstrapper;
 using QuareFen.Logging;
 using Mono.Options;
 using Sentry;
@@ -12,9 +11,6 @@ using Sentry;
 
 namespace QuareFen.Installer.Bootstrapper
 {
-
-
-
     internal class Program
     {
         private static void Main(string[] args)
@@ -39,8 +35,7 @@ namespace QuareFen.Installer.Bootstrapper
                 catch (OptionException ex)
                 {
                     // Option errors are only logged, not sent to Sentry.
-                    string txt = "Error parsing options: " + ex.Message;
-                    Log.WriteError(nameof(Program), txt);
+                    Log.WriteError(nameof(Program), "Error parsing options: " + ex.Message);
                 }
                 catch (Exception ex)
                 {
