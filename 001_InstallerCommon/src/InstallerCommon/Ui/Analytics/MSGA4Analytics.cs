@@ -108,7 +108,7 @@ namespace InstallerCommon.Ui.Analytics
         /// Guards both pendingEvents and the switch of isInitialized. They change together under
         /// this lock, so no event can be queued after the queue has been drained.
         /// </summary>
-        private static object pendingsLock = new object();
+        private static object pendingEventsLock = new object();
 
         private static Queue<PendingEvent> pendingEvents = new Queue<PendingEvent>();
 
@@ -126,8 +126,8 @@ namespace InstallerCommon.Ui.Analytics
         private static string model;
         private static string applicationId;
         /// <summary>
-        /// Read without the lock on the fast path in TrackEvent. The shown code only ever sets it
-        /// to true, so a stale false only costs a trip through the lock.
+        /// Read without the lock on the fast path in TrackEvent. It is only ever set to true, so a
+        /// stale false only costs a trip through the lock.
         /// </summary>
         private static bool isInitialized;
         private static Logger logger;
@@ -165,7 +165,7 @@ namespace InstallerCommon.Ui.Analytics
 
             // Draining happens under the same lock TrackEvent takes, so an event arriving during
             // the drain waits and is then sent directly instead of queued.
-            lock (pendingsLock)
+            lock (pendingEventsLock)
             {
                 isInitialized = true;
 
@@ -191,8 +191,7 @@ namespace InstallerCommon.Ui.Analytics
             // Reports the bitness of Windows, not of this process: a 32-bit installer on 64-bit
             // Windows still yields "64-bit".
             var platformArch = Environment.Is64BitOperatingSystem ? CommonConstants.X64Platform : CommonConstants.X86Platform;
-            var osNative = platformArch == CommonConstants.X64Platform ? "64-bit" : "32-bit";
-            return osNative;
+            return platformArch == CommonConstants.X64Platform ? "64-bit" : "32-bit";
         }
 
         private static string GetOsVersion()
@@ -239,7 +238,7 @@ namespace InstallerCommon.Ui.Analytics
             }
             else
             {
-                lock (pendingsLock)
+                lock (pendingEventsLock)
                 {
                     if (isInitialized)
                     {

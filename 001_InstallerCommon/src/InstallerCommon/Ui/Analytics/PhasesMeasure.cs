@@ -105,11 +105,11 @@ namespace InstallerCommon.Ui.Analytics
 
                 var parameters = new Dictionary<Enum, object>
                 {
-                    { Analytics.EventParameters.installation_type, installationType },
-                    { Analytics.EventParameters.time_MSI_Downloaded_sec, $"~ {time_MSI_Downloaded} second(s)" },
-                    { Analytics.EventParameters.time_MSI_Cached_sec, $"~ {time_MSI_Cached} second(s)" },
-                    { Analytics.EventParameters.time_MSI_Executed_sec, $"~ {time_MSI_Executed} second(s)" },
-                    { Analytics.EventParameters.status, mainVm.StatusInfo.FinalResult.Result.ToString()}
+                    { EventParameters.installation_type, installationType },
+                    { EventParameters.time_MSI_Downloaded_sec, $"~ {time_MSI_Downloaded} second(s)" },
+                    { EventParameters.time_MSI_Cached_sec, $"~ {time_MSI_Cached} second(s)" },
+                    { EventParameters.time_MSI_Executed_sec, $"~ {time_MSI_Executed} second(s)" },
+                    { EventParameters.status, mainVm.StatusInfo.FinalResult.Result.ToString()}
                 };
 
                 // The error code is attached only for the two failure results.
@@ -133,7 +133,7 @@ namespace InstallerCommon.Ui.Analytics
                     }
                 }
 
-                MSGA4Analytics.TrackEvent(Analytics.SystemEvents.Installation_status, parameters);
+                MSGA4Analytics.TrackEvent(SystemEvents.Installation_status, parameters);
             }
         }
 

@@ -1,8 +1,8 @@
 namespace InstallerCommon.Ui.Analytics
 {
     /// <summary>
-    /// Event names for MSGA4Analytics.TrackEvent. In the shown code, install_success is sent
-    /// without parameters.
+    /// Event names for MSGA4Analytics.TrackEvent. PhasesMeasure sends install_success without
+    /// parameters.
     /// </summary>
     public enum SystemEvents
     {
